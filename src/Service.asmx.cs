@@ -92,7 +92,7 @@ namespace MyService
                 
                 for (int x = 0; x < dirs.Length; x++)
                 {
-                    dirs[x] = dirs[x].Remove(0, workFilefolder.Length);
+                    dirs[x] = System.IO.Path.GetFileName(dirs[x]);
                 }
                 return dirs;
             }
