@@ -3,15 +3,13 @@ using Xunit;
 
 public class DataTests
 {
-    static string[] Rows(string sql) => Soap.Strings(Soap.Call("DownloadData", "sql", sql));
-
     static int MaxEvrakNo(int tip, string seri, int programid) => int.Parse(Soap.Call("MaxEvrakNo", "tip", tip, "seri", seri, "programid", programid).Value);
 
     static string NewSeries() => Guid.NewGuid().ToString("N").Substring(0, 8);
 
     [Fact]
     public void DownloadDataAnswersEachValueFollowedBySemicolon() =>
-        Assert.Equal(new[] { "1;a;;2.5;", "2;ı;b;0;" }, Rows("SELECT 1, 'a', NULL, 2.5 UNION ALL SELECT 2, 'ı', 'b', 0"));
+        Assert.Equal(new[] { "1;a;;2.5;", "2;ı;b;0;" }, Soap.Rows("SELECT 1, 'a', NULL, 2.5 UNION ALL SELECT 2, 'ı', 'b', 0"));
 
     [Fact]
     public void DownloadDataNoSplitAnswersTheFirstColumn() =>
@@ -20,8 +18,8 @@ public class DataTests
     [Fact]
     public void BadSqlAnswersAFaultWithTheErrorAndTheNextCallIsServed()
     {
-        Assert.Contains("no such table: NOWHERE", Assert.ThrowsAny<Exception>(() => Rows("SELECT * FROM NOWHERE")).Message);
-        Assert.Equal(new[] { "1;" }, Rows("SELECT 1"));
+        Assert.Contains("no such table: NOWHERE", Assert.ThrowsAny<Exception>(() => Soap.Rows("SELECT * FROM NOWHERE")).Message);
+        Assert.Equal(new[] { "1;" }, Soap.Rows("SELECT 1"));
     }
 
     [Fact]
@@ -36,7 +34,7 @@ public class DataTests
     public void MaxEvrakNoCountsOnlyTheRowsOfItsSeriesAndDocumentKind()
     {
         string seri = NewSeries();
-        Rows($"INSERT INTO CARI_HESAP_HAREKETLERI VALUES (0, 6, 0, 63, '{seri}', 7); " +
+        Soap.Rows($"INSERT INTO CARI_HESAP_HAREKETLERI VALUES (0, 6, 0, 63, '{seri}', 7); " +
              $"INSERT INTO CARI_HESAP_HAREKETLERI VALUES (1, 0, 0, 1, '{seri}', 40); " +
              $"INSERT INTO CARI_HESAP_HAREKETLERI VALUES (0, 6, 0, 63, '{NewSeries()}', 90)");
         Assert.Equal(8, MaxEvrakNo(0, seri, 0));
@@ -48,15 +46,15 @@ public class DataTests
     public void MaxEvrakNoReadsTheTablesOfProgram1()
     {
         string seri = NewSeries();
-        Rows($"INSERT INTO PW_001_001_SHAREKET VALUES ('{seri}', 12)");
+        Soap.Rows($"INSERT INTO PW_001_001_SHAREKET VALUES ('{seri}', 12)");
         Assert.Equal(13, MaxEvrakNo(4, seri, 1));
     }
 
     [Fact]
     public void AktarimSonlandirMarksTheInvoiceSent()
     {
-        string id = Rows("INSERT INTO INVOICE_HEADER (SENT_FLAG) VALUES (0); SELECT SCOPE_IDENTITY()")[0].TrimEnd(';');
+        string id = Soap.Rows("INSERT INTO INVOICE_HEADER (SENT_FLAG) VALUES (0); SELECT SCOPE_IDENTITY()")[0].TrimEnd(';');
         Soap.Call("AktarimSonlandir", "headerId", id);
-        Assert.Equal(new[] { "True;" }, Rows("SELECT SENT_FLAG FROM INVOICE_HEADER WHERE ID = " + id));
+        Assert.Equal(new[] { "True;" }, Soap.Rows("SELECT SENT_FLAG FROM INVOICE_HEADER WHERE ID = " + id));
     }
 }

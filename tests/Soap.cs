@@ -34,4 +34,7 @@ static class Soap
     }
 
     public static string[] Strings(XElement result) => result.Elements().Select(e => e.Value).ToArray();
+
+    // The rows that DownloadData answers for this SQL.
+    public static string[] Rows(string sql) => Strings(Call("DownloadData", "sql", sql));
 }
