@@ -24,14 +24,16 @@ namespace MyService
             try
             {
                 byte[] bytefile = null;
-                string path = workfolder + "\\ONLINE\\" + filename;
+                string path = workfolder + "\\ONLINE\\" + OnlineFileName(filename);
                 if (System.IO.File.Exists(path))
                 {
-                    System.IO.Stream mystream = System.IO.File.Open(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-                    int lenght = System.Convert.ToInt32(mystream.Length);
-                    bytefile = new byte[lenght];
-                    mystream.Read(bytefile, 0, lenght);
-                    mystream.Close();
+                    using (System.IO.Stream mystream = System.IO.File.Open(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                    {
+                        int lenght = System.Convert.ToInt32(mystream.Length);
+                        bytefile = new byte[lenght];
+                        mystream.Read(bytefile, 0, lenght);
+                        mystream.Close();
+                    }
                 }
                 return bytefile;
             }
@@ -45,13 +47,14 @@ namespace MyService
             int lenght = 0;
             try
             {
-                string path = workfolder + "\\ONLINE\\" + filename;
+                string path = workfolder + "\\ONLINE\\" + OnlineFileName(filename);
                 if (System.IO.File.Exists(path))
                 {
-                    System.IO.Stream mystream = System.IO.File.Open(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-
-                    lenght = System.Convert.ToInt32(mystream.Length);
-                    mystream.Close();
+                    using (System.IO.Stream mystream = System.IO.File.Open(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                    {
+                        lenght = System.Convert.ToInt32(mystream.Length);
+                        mystream.Close();
+                    }
                 }
                 return lenght;
             }
@@ -66,16 +69,18 @@ namespace MyService
 
             try
             {
-                string path = workfolder + "\\ONLINE\\" + filename;
+                string path = workfolder + "\\ONLINE\\" + OnlineFileName(filename);
                 if (System.IO.File.Exists(path))
                 {
-                    System.IO.Stream mystream = System.IO.File.Open(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-                    byte[] hash = md5.ComputeHash(mystream);
-                    for (int i = 0; i < hash.Length; i++)
+                    using (System.IO.Stream mystream = System.IO.File.Open(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                     {
-                        sb.Append(hash[i].ToString("x2").ToLower());
+                        byte[] hash = md5.ComputeHash(mystream);
+                        for (int i = 0; i < hash.Length; i++)
+                        {
+                            sb.Append(hash[i].ToString("x2").ToLower());
+                        }
+                        mystream.Close();
                     }
-                    mystream.Close();
                 }
                 return sb.ToString();
             }
@@ -113,11 +118,13 @@ namespace MyService
                     }
 
                     System.IO.MemoryStream ms = new System.IO.MemoryStream(f);
-                    System.IO.FileStream fs = new System.IO.FileStream(workFilefolder + fileName, System.IO.FileMode.Create);
-                    ms.WriteTo(fs);
-                    ms.Close();
-                    fs.Close();
-                    fs.Dispose();
+                    using (System.IO.FileStream fs = new System.IO.FileStream(workFilefolder + OnlineFileName(fileName), System.IO.FileMode.Create))
+                    {
+                        ms.WriteTo(fs);
+                        ms.Close();
+                        fs.Close();
+                        fs.Dispose();
+                    }
                     return "OK";
                 }
                 else { return string.Format("Boyut Hatası=Gönderilen:{0} -Olması Gereken:{1}", f.Length, lenght); }
@@ -129,6 +136,14 @@ namespace MyService
             }
         }
         
+        // A terminal names a file of the ONLINE folder; a name with a folder in it would reach outside that folder.
+        string OnlineFileName(string filename)
+        {
+            if (System.IO.Path.GetFileName(filename) != filename)
+                throw new ArgumentException("Dosya Adı Hatası=" + filename);
+            return filename;
+        }
+
         string Cnv(string deger)
         {
             return deger;

@@ -26,6 +26,14 @@ public class FileTests
     }
 
     [Fact]
+    public void AFileNameWithAFolderInItIsRefused()
+    {
+        string name = Upload("hello");
+        Assert.Null(Soap.Call("DownloadFile", "filename", "../ONLINE/" + name));
+        Assert.Equal("Dosya Adı Hatası=../" + name, Soap.Call("UploadFile", "f", Encoding.UTF8.GetBytes("hello"), "fileName", "../" + name, "lenght", 5).Value);
+    }
+
+    [Fact]
     public void GetLenghtAnswersTheSizeOrZero()
     {
         Assert.Equal("5", Soap.Call("GetLenght", "filename", Upload("hello")).Value);
