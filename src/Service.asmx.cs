@@ -346,7 +346,7 @@ namespace MyService
                         tra.Rollback();
                         if (cnn.State == ConnectionState.Open)
                             cnn.Close();
-
+                        throw;
                     }
                 }
                 finally
@@ -372,7 +372,6 @@ namespace MyService
                     cmd.Parameters.Add("@hid", SqlDbType.Int).Value = headerId;
                     cmd.ExecuteNonQuery();
                 }
-                catch (Exception) { }
                 finally
                 {
                     cnn.Close();
@@ -460,6 +459,7 @@ namespace MyService
                 catch (Exception)
                 {
                     tra.Rollback();
+                    throw;
                 }
                 finally
                 {
