@@ -93,13 +93,13 @@ namespace MyService
             try
             {
                 string workFilefolder = workfolder + "\\ONLINE\\";
-                string[] dirs = System.IO.Directory.GetFiles(workFilefolder);
+                string[] files = System.IO.Directory.GetFiles(workFilefolder);
                 
-                for (int x = 0; x < dirs.Length; x++)
+                for (int x = 0; x < files.Length; x++)
                 {
-                    dirs[x] = System.IO.Path.GetFileName(dirs[x]);
+                    files[x] = System.IO.Path.GetFileName(files[x]);
                 }
-                return dirs;
+                return files;
             }
             catch (Exception) { return null; }
         }
