@@ -77,7 +77,7 @@ namespace MyService
                         byte[] hash = md5.ComputeHash(mystream);
                         for (int i = 0; i < hash.Length; i++)
                         {
-                            sb.Append(hash[i].ToString("x2").ToLower());
+                            sb.Append(hash[i].ToString("x2"));
                         }
                         mystream.Close();
                     }
@@ -132,7 +132,7 @@ namespace MyService
             }
             catch (Exception ex)
             {
-                return ex.Message.ToString();
+                return ex.Message;
             }
         }
         
@@ -216,7 +216,7 @@ namespace MyService
 
                     if (headerLines[1] != "30")
                     {
-                        #region Satın alma Hareketleri Tablosu"
+                        #region Satın alma Hareketleri Tablosu
                         detailCommand.Parameters.Add("@HEADER_ID", SqlDbType.Int).Value = headerid;
                         detailCommand.Parameters.Add("@LINE_NUMBER", SqlDbType.SmallInt);
                         detailCommand.Parameters.Add("@PROMO_ID", SqlDbType.Int);
